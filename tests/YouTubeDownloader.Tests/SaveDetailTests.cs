@@ -1,0 +1,58 @@
+using System;
+using System.Text;
+using Microsoft.Win32;
+using Xunit;
+
+namespace YouTubeDownloader.Tests
+{
+    public class SaveDetailTests
+    {
+        [Fact]
+        public void SavedEntry_ReadBackAsHistoryReadsIt_HasItsFields()
+        {
+            string sId = "test" + Guid.NewGuid().ToString("N");
+            VideoDownloader oSaved = new VideoDownloader();
+            oSaved.Id = sId;
+            oSaved.Videourl = "http://www.youtube.com/watch?v=abc&list=<x>";
+            oSaved.Quality = "hd720";
+            oSaved.VideoTitle = "Title with <, & and \"quotes\"";
+            oSaved.Location = "/tmp/videos";
+            oSaved.FileName = oSaved.DownloadFileName = "/tmp/videos/Title_hd720.mp4";
+            oSaved.DownloadUrl = "http://host/stream?id=1&quality=hd720";
+            oSaved.Status = "Done";
+            oSaved.Progress = 100;
+            oSaved.DownloadState = VideoDownloader.enumDownloadState.Completed;
+            try
+            {
+                oSaved.SaveDetail();
+
+                VideoDownloader oLoaded = new VideoDownloader();
+                using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
+                {
+                    oLoaded.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(sId)));
+                }
+
+                Assert.Equal(sId, oLoaded.Id);
+                Assert.Equal(oSaved.Videourl, oLoaded.Videourl);
+                Assert.Equal("hd720", oLoaded.Quality);
+                Assert.Equal(oSaved.VideoTitle, oLoaded.VideoTitle);
+                Assert.Equal("/tmp/videos", oLoaded.Location);
+                Assert.Equal(oSaved.FileName, oLoaded.FileName);
+                Assert.Equal(oSaved.DownloadFileName, oLoaded.DownloadFileName);
+                Assert.Equal(oSaved.DownloadUrl, oLoaded.DownloadUrl);
+                Assert.Equal("Done", oLoaded.Status);
+                Assert.Equal(100, oLoaded.Progress);
+                Assert.Equal(VideoDownloader.enumDownloadState.Completed, oLoaded.DownloadState);
+                // A completed entry is saved with History set.
+                Assert.True(oLoaded.History);
+            }
+            finally
+            {
+                using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList", true))
+                {
+                    oKey?.DeleteValue(sId, false);
+                }
+            }
+        }
+    }
+}
