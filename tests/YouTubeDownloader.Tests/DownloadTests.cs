@@ -8,7 +8,8 @@ using Xunit;
 
 namespace YouTubeDownloader.Tests
 {
-    public class DownloadTests : IClassFixture<VideoSitesFixture>
+    [Collection("VideoSites")]
+    public class DownloadTests
     {
         readonly VideoSitesFixture oSites;
 

@@ -5,9 +5,19 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Win32;
+using Xunit;
+
+// Mono's registry loses values when two threads of a process save at once, so the tests run one
+// at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace YouTubeDownloader.Tests
 {
+    [CollectionDefinition("VideoSites")]
+    public class VideoSitesCollection : ICollectionFixture<VideoSitesFixture>
+    {
+    }
+
     /// <summary>
     /// Starts the video sites stand-in on a free port with its own media folder, and points the
     /// default proxy at it. Dispose stops it and deletes the folders and the registry entries of
@@ -50,16 +60,24 @@ namespace YouTubeDownloader.Tests
         }
 
         /// <summary>
+        /// Notes an Id whose registry entry Dispose deletes.
+        /// </summary>
+        public void Track(string sId)
+        {
+            lock (oIds)
+            {
+                oIds.Add(sId);
+            }
+        }
+
+        /// <summary>
         /// A new downloader for the URL with its own Id and download folder.
         /// </summary>
         public VideoDownloader Downloader(string sUrl, string sQuality, string sLocation = null)
         {
             VideoDownloader oDownloader = new VideoDownloader();
             oDownloader.Id = "test" + Guid.NewGuid().ToString("N");
-            lock (oIds)
-            {
-                oIds.Add(oDownloader.Id);
-            }
+            Track(oDownloader.Id);
             oDownloader.Videourl = sUrl;
             oDownloader.Quality = sQuality;
             oDownloader.Location = sLocation ?? Directory.CreateDirectory(Path.Combine(sRoot, Guid.NewGuid().ToString("N"))).FullName;
@@ -67,17 +85,26 @@ namespace YouTubeDownloader.Tests
         }
 
         /// <summary>
-        /// Calls DownloadVideo and waits for Complete, Cancelled or DownloadError; returns its name.
+        /// Calls DownloadVideo and waits for Complete, Cancelled or DownloadError, then for the
+        /// downloader's thread, which saves the entry after the event; returns the event's name.
         /// </summary>
         public string Run(VideoDownloader oDownloader)
         {
             string sOutcome = "timeout";
+            Thread oWorker = null;
             ManualResetEvent oDone = new ManualResetEvent(false);
-            oDownloader.Complete += (s, e) => { sOutcome = "Complete"; oDone.Set(); };
-            oDownloader.Cancelled += (s, e) => { sOutcome = "Cancelled"; oDone.Set(); };
-            oDownloader.DownloadError += (s, e) => { sOutcome = "DownloadError"; oDone.Set(); };
+            Action<string> oFinish = sEvent =>
+            {
+                sOutcome = sEvent;
+                oWorker = Thread.CurrentThread;
+                oDone.Set();
+            };
+            oDownloader.Complete += (s, e) => oFinish("Complete");
+            oDownloader.Cancelled += (s, e) => oFinish("Cancelled");
+            oDownloader.DownloadError += (s, e) => oFinish("DownloadError");
             oDownloader.DownloadVideo();
             oDone.WaitOne(30000);
+            oWorker?.Join(30000);
             return sOutcome;
         }
 
