@@ -330,11 +330,10 @@ namespace YouTubeDownloader
                 // new field can only be appended after History, in both methods at once.
                 m_Videourl = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[0].FirstChild.Value));
                 m_Quality = oRoot.ChildNodes[1].FirstChild.Value;
-                // Only title, image path, download file name, download URL, file name and
-                // quality-without-space are read with a FirstChild check. An empty string
-                // Base64-encodes to an empty string, which writes an element with no text node.
-                // For the unchecked elements an empty value throws here; the error is logged and
-                // every field after it keeps the value it had before the call.
+                // Title, image path, location, download file name, download URL, file name,
+                // quality-without-space and status are read with a FirstChild check. An empty
+                // string Base64-encodes to an empty string, which writes an element with no text
+                // node; such a field keeps the value it had before the call.
                 if (oRoot.ChildNodes[2].FirstChild != null)
                 {
                     m_VideoTitle = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[2].FirstChild.Value));
@@ -344,7 +343,10 @@ namespace YouTubeDownloader
                     m_ImagePath = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[3].FirstChild.Value));
                 }
                 m_Id = oRoot.ChildNodes[4].FirstChild.Value;
-                m_Location = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[5].FirstChild.Value));
+                if (oRoot.ChildNodes[5].FirstChild != null)
+                {
+                    m_Location = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[5].FirstChild.Value));
+                }
                 // The state is stored as the enum's integer value. It depends on the member order
                 // of enumDownloadState.
                 m_DownloadState = (enumDownloadState)(Convert.ToInt32(oRoot.ChildNodes[6].FirstChild.Value));
@@ -364,7 +366,10 @@ namespace YouTubeDownloader
                 {
                     m_QualityWithoutSpace = oRoot.ChildNodes[10].FirstChild.Value;
                 }
-                m_Status = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[11].FirstChild.Value));
+                if (oRoot.ChildNodes[11].FirstChild != null)
+                {
+                    m_Status = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[11].FirstChild.Value));
+                }
                 m_Progress = Convert.ToInt32(oRoot.ChildNodes[12].FirstChild.Value);
                 m_FileSize = Convert.ToInt64(oRoot.ChildNodes[13].FirstChild.Value);
                 m_History = Convert.ToBoolean(oRoot.ChildNodes[14].FirstChild.Value);

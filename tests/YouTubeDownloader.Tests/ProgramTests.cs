@@ -126,11 +126,13 @@ namespace YouTubeDownloader.Tests
             Tuple<int, string> oRun = RunProgram(null, "remove", oDownloader.Id);
 
             Assert.Equal(0, oRun.Item1);
+            VideoDownloader oRemoved = new VideoDownloader();
             using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
             {
-                string sXml = Encoding.Default.GetString(Convert.FromBase64String(Encoding.Unicode.GetString((byte[])oKey.GetValue(oDownloader.Id))));
-                Assert.Contains("<History>True</History>", sXml);
+                oRemoved.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(oDownloader.Id)));
             }
+            Assert.True(oRemoved.History);
+            Assert.Equal(VideoDownloader.enumDownloadState.Paused, oRemoved.DownloadState);
         }
 
         [Fact]

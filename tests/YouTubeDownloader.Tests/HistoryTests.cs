@@ -1,0 +1,78 @@
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace YouTubeDownloader.Tests
+{
+    [Collection("VideoSites")]
+    public class HistoryTests
+    {
+        readonly VideoSitesFixture oSites;
+
+        public HistoryTests(VideoSitesFixture oFixture)
+        {
+            oSites = oFixture;
+        }
+
+        VideoDownloader Completed(string sId)
+        {
+            oSites.Media(sId, "hd720", 3145728);
+            VideoDownloader oDownloader = oSites.Downloader("http://www.youtube.com/watch?v=" + sId, "hd720");
+            Assert.Equal("Complete", oSites.Run(oDownloader));
+            return oDownloader;
+        }
+
+        [Fact]
+        public void EntryWithEmptyStatusAndLocation_LoadsBackWhole()
+        {
+            VideoDownloader oSaved = Completed("emptyfields");
+            oSaved.Location = string.Empty;
+            oSaved.SaveDetail();
+
+            VideoDownloader oLoaded = new VideoDownloader();
+            using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
+            {
+                oLoaded.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(oSaved.Id)));
+            }
+
+            Assert.Equal(string.Empty, oLoaded.Status);
+            Assert.Equal(string.Empty, oLoaded.Location);
+            Assert.Equal(100, oLoaded.Progress);
+            Assert.Equal(3145728, oLoaded.FileSize);
+            Assert.True(oLoaded.History);
+        }
+
+        [Fact]
+        public void HistoryWindow_ListsTheEntriesWithHistory()
+        {
+            VideoDownloader oCompleted = Completed("listed");
+            VideoDownloader oDownloading = oSites.Downloader("http://www.youtube.com/watch?v=stillgoing", "medium");
+            oDownloading.DownloadState = VideoDownloader.enumDownloadState.Downloading;
+            oDownloading.Remove();
+            VideoDownloader oActive = oSites.Downloader("http://www.youtube.com/watch?v=notlisted", "small");
+            oActive.SaveDetail();
+
+            using (frmHistory oForm = new frmHistory())
+            {
+                DataGridView gvList = (DataGridView)typeof(frmHistory).GetField("gvDownloadList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
+                DataGridViewRow oListed = null;
+                DataGridViewRow oPaused = null;
+                foreach (DataGridViewRow oRow in gvList.Rows)
+                {
+                    string sId = (string)oRow.Cells["Id"].Value;
+                    Assert.NotEqual(oActive.Id, sId);
+                    oListed = sId == oCompleted.Id ? oRow : oListed;
+                    oPaused = sId == oDownloading.Id ? oRow : oPaused;
+                }
+
+                Assert.Equal("listed", oListed.Cells["VideoTitle"].Value);
+                Assert.Equal("hd720", oListed.Cells["Quality"].Value);
+                Assert.Equal("3 MB", oListed.Cells["nSize"].Value);
+                Assert.Equal(oCompleted.FileName, oListed.Cells["FileName"].Value);
+                Assert.Equal("Paused", oPaused.Cells["Status"].Value);
+            }
+        }
+    }
+}
