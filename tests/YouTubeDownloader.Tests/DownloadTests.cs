@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Net;
-using System.Text;
-using Microsoft.Win32;
 using Xunit;
 
 namespace YouTubeDownloader.Tests
@@ -106,11 +104,7 @@ namespace YouTubeDownloader.Tests
             Assert.Equal(VideoDownloader.enumDownloadState.Paused, oDownloader.DownloadState);
             Assert.InRange(new FileInfo(oDownloader.FileName).Length, 1, 299999);
 
-            VideoDownloader oResumed = new VideoDownloader();
-            using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
-            {
-                oResumed.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(oDownloader.Id)));
-            }
+            VideoDownloader oResumed = VideoSitesFixture.LoadSaved(oDownloader.Id);
             oResumed.Resume = true;
 
             Assert.Equal("Complete", oSites.Run(oResumed));

@@ -1,7 +1,5 @@
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 
 namespace YouTubeDownloader.Tests
@@ -31,11 +29,7 @@ namespace YouTubeDownloader.Tests
             oSaved.Location = string.Empty;
             oSaved.SaveDetail();
 
-            VideoDownloader oLoaded = new VideoDownloader();
-            using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
-            {
-                oLoaded.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(oSaved.Id)));
-            }
+            VideoDownloader oLoaded = VideoSitesFixture.LoadSaved(oSaved.Id);
 
             Assert.Equal(string.Empty, oLoaded.Status);
             Assert.Equal(string.Empty, oLoaded.Location);

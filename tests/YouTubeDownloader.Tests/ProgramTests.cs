@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 using Xunit;
 
 namespace YouTubeDownloader.Tests
@@ -126,11 +125,7 @@ namespace YouTubeDownloader.Tests
             Tuple<int, string> oRun = RunProgram(null, "remove", oDownloader.Id);
 
             Assert.Equal(0, oRun.Item1);
-            VideoDownloader oRemoved = new VideoDownloader();
-            using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
-            {
-                oRemoved.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(oDownloader.Id)));
-            }
+            VideoDownloader oRemoved = VideoSitesFixture.LoadSaved(oDownloader.Id);
             Assert.True(oRemoved.History);
             Assert.Equal(VideoDownloader.enumDownloadState.Paused, oRemoved.DownloadState);
         }

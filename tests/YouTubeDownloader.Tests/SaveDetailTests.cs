@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using Microsoft.Win32;
 using Xunit;
 
@@ -26,11 +25,7 @@ namespace YouTubeDownloader.Tests
             {
                 oSaved.SaveDetail();
 
-                VideoDownloader oLoaded = new VideoDownloader();
-                using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
-                {
-                    oLoaded.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(sId)));
-                }
+                VideoDownloader oLoaded = VideoSitesFixture.LoadSaved(sId);
 
                 Assert.Equal(sId, oLoaded.Id);
                 Assert.Equal(oSaved.Videourl, oLoaded.Videourl);
