@@ -133,7 +133,8 @@ namespace VideoSites
                 }
                 else if (sHost.EndsWith("metacafe.com"))
                 {
-                    sPage = Metacafe(sHost, sPath.TrimEnd('/').Substring(sPath.TrimEnd('/').LastIndexOf('/') + 1));
+                    string sItem = sPath.TrimEnd('/');
+                    sPage = Metacafe(sHost, sItem.Substring(sItem.LastIndexOf('/') + 1));
                 }
                 else if (sHost.EndsWith("facebook.com"))
                 {
@@ -211,11 +212,12 @@ namespace VideoSites
                 return null;
             }
             string sHead = string.Format("<html><head><meta name=\"title\" content=\"{0}\"><meta property=\"og:image\" content=\"http://{1}/media/{0}.jpg\"></head><body>", sId, sHost);
-            string sConfig = string.Format("{{\"args\":{{\"video_id\":\"{0}\",\"url_encoded_fmt_stream_map\":\"{1}\"}}}}", sId, YouTubeMap(sHost, sId));
+            string sMap = YouTubeMap(sHost, sId);
+            string sConfig = string.Format("{{\"args\":{{\"video_id\":\"{0}\",\"url_encoded_fmt_stream_map\":\"{1}\"}}}}", sId, sMap);
             if (sPath.StartsWith("/v/"))
             {
                 // The flashvars form: the map is URL-encoded once more inside the attribute.
-                return sHead + string.Format("<embed src=\"http://{0}/player.swf\" flashvars=\"video_id={1}&url_encoded_fmt_stream_map={2}\"></body></html>", sHost, sId, Uri.EscapeDataString(YouTubeMap(sHost, sId)));
+                return sHead + string.Format("<embed src=\"http://{0}/player.swf\" flashvars=\"video_id={1}&url_encoded_fmt_stream_map={2}\"></body></html>", sHost, sId, Uri.EscapeDataString(sMap));
             }
             if (sPath.StartsWith("/embed/"))
             {
