@@ -31,6 +31,9 @@ namespace YouTubeDownloader.Tests
             oInfo.RedirectStandardInput = true;
             oInfo.RedirectStandardOutput = true;
             oInfo.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + oSites.Port;
+            // Mono sets up Ctrl+C for a terminal only when TERM names one, as it does for a user;
+            // CI may have TERM=dumb.
+            oInfo.EnvironmentVariables["TERM"] = "xterm";
             using (Process oProcess = Process.Start(oInfo))
             {
                 StringBuilder sOutput = new StringBuilder();
