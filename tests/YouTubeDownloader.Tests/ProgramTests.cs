@@ -100,9 +100,10 @@ namespace YouTubeDownloader.Tests
         {
             string sMedia = oSites.Media("clipause", "hd720", 30000000);
             string sFolder = Directory.CreateDirectory(Path.Combine(oSites.MediaFolder, "clipause")).FullName;
-            string sCommand = string.Format("mono '{0}' 'http://www.youtube.com/watch?v=clipause' hd720 '{1}'", sProgram, sFolder);
+            string sCommand = string.Format("exec mono '{0}' 'http://www.youtube.com/watch?v=clipause' hd720 '{1}'", sProgram, sFolder);
 
-            // Ctrl+C reaches the program through a terminal, which script gives it.
+            // Ctrl+C reaches the program through a terminal, which script gives it; exec leaves no
+            // shell between them, as sh (dash) would end on the Ctrl+C itself.
             Tuple<int, string> oRun = Start("\x03", "script", "-qfec \"" + sCommand + "\" /dev/null");
 
             Assert.Equal(0, oRun.Item1);
