@@ -266,15 +266,16 @@ namespace VideoSites
 
         string DailyMotion(string sHost, string sId)
         {
-            string[] sKeys = { "hd1080", "hd", "hq", "sd", "ld" };
-            StringBuilder sInfo = new StringBuilder("{\"title\":\"" + sId + "\"");
-            foreach (string sQuality in Streams(sId))
-            {
-                sInfo.AppendFormat(",\"stream_h264_{0}_url\":\"{1}\"", sKeys[Array.IndexOf(Qualities, sQuality)], MediaUrl(sHost, sId, sQuality).Replace("/", "\\/"));
-            }
-            if (sInfo.ToString().IndexOf("stream_") < 0)
+            List<string> oStreams = Streams(sId);
+            if (oStreams.Count == 0)
             {
                 return null;
+            }
+            string[] sKeys = { "hd1080", "hd", "hq", "sd", "ld" };
+            StringBuilder sInfo = new StringBuilder("{\"title\":\"" + sId + "\"");
+            foreach (string sQuality in oStreams)
+            {
+                sInfo.AppendFormat(",\"stream_h264_{0}_url\":\"{1}\"", sKeys[Array.IndexOf(Qualities, sQuality)], MediaUrl(sHost, sId, sQuality).Replace("/", "\\/"));
             }
             // The info object stands on one line and ends in a nested object.
             sInfo.Append(",\"owner\":{\"screenname\":\"VideoSites\"}}");
