@@ -76,7 +76,7 @@ namespace YouTubeDownloader
         /// <summary>
         /// Reads the entry saved under the Id the way frmHistory reads it, or returns null.
         /// </summary>
-        static VideoDownloader LoadEntry(string sId)
+        internal static VideoDownloader LoadEntry(string sId)
         {
             using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(string.Format("{0}\\DownloadList", sRegistryLocation)))
             {

@@ -104,7 +104,7 @@ namespace YouTubeDownloader.Tests
             Assert.Equal(VideoDownloader.enumDownloadState.Paused, oDownloader.DownloadState);
             Assert.InRange(new FileInfo(oDownloader.FileName).Length, 1, 299999);
 
-            VideoDownloader oResumed = VideoSitesFixture.LoadSaved(oDownloader.Id);
+            VideoDownloader oResumed = Program.LoadEntry(oDownloader.Id);
             oResumed.Resume = true;
 
             Assert.Equal("Complete", oSites.Run(oResumed));

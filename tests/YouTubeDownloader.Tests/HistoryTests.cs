@@ -29,7 +29,7 @@ namespace YouTubeDownloader.Tests
             oSaved.Location = string.Empty;
             oSaved.SaveDetail();
 
-            VideoDownloader oLoaded = VideoSitesFixture.LoadSaved(oSaved.Id);
+            VideoDownloader oLoaded = Program.LoadEntry(oSaved.Id);
 
             Assert.Equal(string.Empty, oLoaded.Status);
             Assert.Equal(string.Empty, oLoaded.Location);

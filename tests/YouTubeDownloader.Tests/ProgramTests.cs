@@ -129,7 +129,7 @@ namespace YouTubeDownloader.Tests
             Tuple<int, string> oRun = RunProgram(null, "remove", oDownloader.Id);
 
             Assert.Equal(0, oRun.Item1);
-            VideoDownloader oRemoved = VideoSitesFixture.LoadSaved(oDownloader.Id);
+            VideoDownloader oRemoved = Program.LoadEntry(oDownloader.Id);
             Assert.True(oRemoved.History);
             Assert.Equal(VideoDownloader.enumDownloadState.Paused, oRemoved.DownloadState);
         }

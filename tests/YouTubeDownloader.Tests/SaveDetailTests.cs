@@ -1,15 +1,23 @@
 using System;
-using Microsoft.Win32;
 using Xunit;
 
 namespace YouTubeDownloader.Tests
 {
+    [Collection("VideoSites")]
     public class SaveDetailTests
     {
+        readonly VideoSitesFixture oSites;
+
+        public SaveDetailTests(VideoSitesFixture oFixture)
+        {
+            oSites = oFixture;
+        }
+
         [Fact]
         public void SavedEntry_ReadBackAsHistoryReadsIt_HasItsFields()
         {
             string sId = "test" + Guid.NewGuid().ToString("N");
+            oSites.Track(sId);
             VideoDownloader oSaved = new VideoDownloader();
             oSaved.Id = sId;
             oSaved.Videourl = "http://www.youtube.com/watch?v=abc&list=<x>";
@@ -21,33 +29,23 @@ namespace YouTubeDownloader.Tests
             oSaved.Status = "Done";
             oSaved.Progress = 100;
             oSaved.DownloadState = VideoDownloader.enumDownloadState.Completed;
-            try
-            {
-                oSaved.SaveDetail();
+            oSaved.SaveDetail();
 
-                VideoDownloader oLoaded = VideoSitesFixture.LoadSaved(sId);
+            VideoDownloader oLoaded = Program.LoadEntry(sId);
 
-                Assert.Equal(sId, oLoaded.Id);
-                Assert.Equal(oSaved.Videourl, oLoaded.Videourl);
-                Assert.Equal("hd720", oLoaded.Quality);
-                Assert.Equal(oSaved.VideoTitle, oLoaded.VideoTitle);
-                Assert.Equal("/tmp/videos", oLoaded.Location);
-                Assert.Equal(oSaved.FileName, oLoaded.FileName);
-                Assert.Equal(oSaved.DownloadFileName, oLoaded.DownloadFileName);
-                Assert.Equal(oSaved.DownloadUrl, oLoaded.DownloadUrl);
-                Assert.Equal("Done", oLoaded.Status);
-                Assert.Equal(100, oLoaded.Progress);
-                Assert.Equal(VideoDownloader.enumDownloadState.Completed, oLoaded.DownloadState);
-                // A completed entry is saved with History set.
-                Assert.True(oLoaded.History);
-            }
-            finally
-            {
-                using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList", true))
-                {
-                    oKey?.DeleteValue(sId, false);
-                }
-            }
+            Assert.Equal(sId, oLoaded.Id);
+            Assert.Equal(oSaved.Videourl, oLoaded.Videourl);
+            Assert.Equal("hd720", oLoaded.Quality);
+            Assert.Equal(oSaved.VideoTitle, oLoaded.VideoTitle);
+            Assert.Equal("/tmp/videos", oLoaded.Location);
+            Assert.Equal(oSaved.FileName, oLoaded.FileName);
+            Assert.Equal(oSaved.DownloadFileName, oLoaded.DownloadFileName);
+            Assert.Equal(oSaved.DownloadUrl, oLoaded.DownloadUrl);
+            Assert.Equal("Done", oLoaded.Status);
+            Assert.Equal(100, oLoaded.Progress);
+            Assert.Equal(VideoDownloader.enumDownloadState.Completed, oLoaded.DownloadState);
+            // A completed entry is saved with History set.
+            Assert.True(oLoaded.History);
         }
     }
 }

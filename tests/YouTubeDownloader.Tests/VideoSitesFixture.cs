@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -58,19 +57,6 @@ namespace YouTubeDownloader.Tests
             string sPath = Path.Combine(MediaFolder, sId + "_" + sQuality + ".mp4");
             File.WriteAllBytes(sPath, bData);
             return sPath;
-        }
-
-        /// <summary>
-        /// Reads the entry saved under the Id back the way frmHistory reads it.
-        /// </summary>
-        public static VideoDownloader LoadSaved(string sId)
-        {
-            VideoDownloader oLoaded = new VideoDownloader();
-            using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(Program.sRegistryLocation + "\\DownloadList"))
-            {
-                oLoaded.LoadDetail(Encoding.Unicode.GetString((byte[])oKey.GetValue(sId)));
-            }
-            return oLoaded;
         }
 
         /// <summary>
