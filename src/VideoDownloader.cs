@@ -228,22 +228,23 @@ namespace YouTubeDownloader
                 // Reordering, inserting or removing an element here shifts every field that
                 // follows when a saved entry is read back.
                 sReturn = "<root>";
-                // Free-text fields are Base64-encoded so that characters such as <, & or quotes in
-                // a title, path or URL cannot break the hand-built XML. Quality, Id,
+                // Free-text fields are Base64-encoded UTF-8 so that characters such as <, & or
+                // quotes in a title, path or URL cannot break the hand-built XML, and characters
+                // outside the system code page survive. Quality, Id,
                 // QualityWithoutSpace and the numeric fields are written raw, so they must not
                 // contain XML markup characters.
-                sReturn += string.Format("<VideoUrl>{0}</VideoUrl>", Convert.ToBase64String(Encoding.Default.GetBytes(m_Videourl)));
+                sReturn += string.Format("<VideoUrl>{0}</VideoUrl>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_Videourl)));
                 sReturn += string.Format("<Quality>{0}</Quality>", m_Quality);
-                sReturn += string.Format("<VideoTitle>{0}</VideoTitle>", Convert.ToBase64String(Encoding.Default.GetBytes(m_VideoTitle)));
-                sReturn += string.Format("<ImagePath>{0}</ImagePath>", Convert.ToBase64String(Encoding.Default.GetBytes(m_ImagePath)));
+                sReturn += string.Format("<VideoTitle>{0}</VideoTitle>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_VideoTitle)));
+                sReturn += string.Format("<ImagePath>{0}</ImagePath>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_ImagePath)));
                 sReturn += string.Format("<Id>{0}</Id>", m_Id);
-                sReturn += string.Format("<Location>{0}</Location>", Convert.ToBase64String(Encoding.Default.GetBytes(m_Location)));
+                sReturn += string.Format("<Location>{0}</Location>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_Location)));
                 sReturn += string.Format("<DownloadState>{0}</DownloadState>", (int)m_DownloadState);
-                sReturn += string.Format("<DownloadFileName>{0}</DownloadFileName>", Convert.ToBase64String(Encoding.Default.GetBytes(m_DownloadFileName)));
-                sReturn += string.Format("<DownloadUrl>{0}</DownloadUrl>", Convert.ToBase64String(Encoding.Default.GetBytes(m_DownloadUrl)));
-                sReturn += string.Format("<FileName>{0}</FileName>", Convert.ToBase64String(Encoding.Default.GetBytes(m_FileName)));
+                sReturn += string.Format("<DownloadFileName>{0}</DownloadFileName>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_DownloadFileName)));
+                sReturn += string.Format("<DownloadUrl>{0}</DownloadUrl>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_DownloadUrl)));
+                sReturn += string.Format("<FileName>{0}</FileName>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_FileName)));
                 sReturn += string.Format("<QualityWithoutSpace>{0}</QualityWithoutSpace>", m_QualityWithoutSpace);
-                sReturn += string.Format("<Status>{0}</Status>", Convert.ToBase64String(Encoding.Default.GetBytes(m_Status)));
+                sReturn += string.Format("<Status>{0}</Status>", Convert.ToBase64String(Encoding.UTF8.GetBytes(m_Status)));
                 sReturn += string.Format("<Progress>{0}</Progress>", m_Progress);
                 sReturn += string.Format("<FileSize>{0}</FileSize>", m_FileSize);
                 // A completed entry is always saved with History set. History is written as "True"
@@ -312,8 +313,8 @@ namespace YouTubeDownloader
             try
             {
                 // sBase64String is the outer Base64 text written by SaveDetail, already turned
-                // back from UTF-16 bytes into a string. Both Base64 layers are decoded with
-                // Encoding.Default to match how SaveDetail encoded them.
+                // back from UTF-16 bytes into a string. As SaveDetail encoded them, the outer
+                // Base64 layer is decoded with Encoding.Default and the free-text fields with UTF-8.
                 var base64EncodedBytes = System.Convert.FromBase64String(sBase64String);
                 string originalDecode = Encoding.Default.GetString(base64EncodedBytes);
                 XmlDocument oDocument = new XmlDocument();
@@ -328,7 +329,7 @@ namespace YouTubeDownloader
                 // DownloadUrl, 9 FileName, 10 QualityWithoutSpace, 11 Status, 12 Progress, 13
                 // FileSize, 14 History. This must match the element order in SaveDetail exactly. A
                 // new field can only be appended after History, in both methods at once.
-                m_Videourl = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[0].FirstChild.Value));
+                m_Videourl = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[0].FirstChild.Value));
                 m_Quality = oRoot.ChildNodes[1].FirstChild.Value;
                 // Title, image path, location, download file name, download URL, file name,
                 // quality-without-space and status are read with a FirstChild check. An empty
@@ -336,31 +337,31 @@ namespace YouTubeDownloader
                 // node; such a field keeps the value it had before the call.
                 if (oRoot.ChildNodes[2].FirstChild != null)
                 {
-                    m_VideoTitle = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[2].FirstChild.Value));
+                    m_VideoTitle = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[2].FirstChild.Value));
                 }
                 if (oRoot.ChildNodes[3].FirstChild != null)
                 {
-                    m_ImagePath = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[3].FirstChild.Value));
+                    m_ImagePath = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[3].FirstChild.Value));
                 }
                 m_Id = oRoot.ChildNodes[4].FirstChild.Value;
                 if (oRoot.ChildNodes[5].FirstChild != null)
                 {
-                    m_Location = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[5].FirstChild.Value));
+                    m_Location = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[5].FirstChild.Value));
                 }
                 // The state is stored as the enum's integer value. It depends on the member order
                 // of enumDownloadState.
                 m_DownloadState = (enumDownloadState)(Convert.ToInt32(oRoot.ChildNodes[6].FirstChild.Value));
                 if (oRoot.ChildNodes[7].FirstChild != null)
                 {
-                    m_DownloadFileName = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[7].FirstChild.Value));
+                    m_DownloadFileName = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[7].FirstChild.Value));
                 }
                 if (oRoot.ChildNodes[8].FirstChild != null)
                 {
-                    m_DownloadUrl = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[8].FirstChild.Value));
+                    m_DownloadUrl = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[8].FirstChild.Value));
                 }
                 if (oRoot.ChildNodes[9].FirstChild != null)
                 {
-                    m_FileName = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[9].FirstChild.Value));
+                    m_FileName = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[9].FirstChild.Value));
                 }
                 if (oRoot.ChildNodes[10].FirstChild != null)
                 {
@@ -368,7 +369,7 @@ namespace YouTubeDownloader
                 }
                 if (oRoot.ChildNodes[11].FirstChild != null)
                 {
-                    m_Status = Encoding.Default.GetString(Convert.FromBase64String(oRoot.ChildNodes[11].FirstChild.Value));
+                    m_Status = Encoding.UTF8.GetString(Convert.FromBase64String(oRoot.ChildNodes[11].FirstChild.Value));
                 }
                 m_Progress = Convert.ToInt32(oRoot.ChildNodes[12].FirstChild.Value);
                 m_FileSize = Convert.ToInt64(oRoot.ChildNodes[13].FirstChild.Value);
@@ -2712,8 +2713,12 @@ namespace YouTubeDownloader
                             httpWebRequest.Proxy = wp;
                         }
 
-                        httpWebRequest.Credentials =
-                              System.Net.CredentialCache.DefaultCredentials;
+                        // The current user's default credentials go to the proxy alone, never to
+                        // the host that the page names.
+                        if (httpWebRequest.Proxy != null)
+                        {
+                            httpWebRequest.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                        }
                         httpWebRequest.GetResponse();
                     }
                     catch (Exception)
@@ -3039,10 +3044,12 @@ namespace YouTubeDownloader
                     mi.Invoke(httpWebRequest.Headers, new Object[] { sHeader, sValue });
                 }
 
-                // The default credentials of the current user are sent if the server or proxy asks
-                // for authentication.
-                httpWebRequest.Credentials =
-                      System.Net.CredentialCache.DefaultCredentials;
+                // The default credentials of the current user are sent if the proxy asks for
+                // authentication. The server, whose address comes from a fetched page, gets none.
+                if (httpWebRequest.Proxy != null)
+                {
+                    httpWebRequest.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                }
                 webResponse = httpWebRequest.GetResponse();
                 // The server returns only the bytes after the start point, so the total size is
                 // the remaining length plus the offset. For example, 1,000,000 bytes already on

@@ -236,9 +236,9 @@ namespace YouTubeDownloader
                         if (oRegistryKey != null)
                         {
                             // The Id cell is used as the registry value name, so an entry's Id is
-                            // expected to match its name under DownloadList. DeleteValue throws if
-                            // the name is absent.
-                            oRegistryKey.DeleteValue(System.Convert.ToString(gvDownloadList.SelectedRows[0].Cells["Id"].Value));
+                            // expected to match its name under DownloadList. An absent name is
+                            // already gone, so DeleteValue is told not to throw for it.
+                            oRegistryKey.DeleteValue(System.Convert.ToString(gvDownloadList.SelectedRows[0].Cells["Id"].Value), false);
                             oRegistryKey.Close();
                             oRegistryKey = null;
                         }
@@ -280,9 +280,8 @@ namespace YouTubeDownloader
                         {
                             foreach (DataGridViewRow oRow in gvDownloadList.Rows)
                             {
-                                // One missing value throws and skips the remaining deletes, yet
-                                // the grid is still cleared below.
-                                oRegistryKey.DeleteValue(System.Convert.ToString(oRow.Cells["Id"].Value));
+                                // A missing value is skipped, so the deletes after it still run.
+                                oRegistryKey.DeleteValue(System.Convert.ToString(oRow.Cells["Id"].Value), false);
                             }
 
                             oRegistryKey.Close();
@@ -322,7 +321,16 @@ namespace YouTubeDownloader
                     // The stored path is a file, so its containing directory is what gets opened
                     // by the shell.
                     sDownloadDirectory = Path.GetDirectoryName(sDownloadDirectory);
-                    System.Diagnostics.Process.Start(sDownloadDirectory);
+                    // A folder that was moved or deleted, or a shell that can't open it, is logged
+                    // and leaves the window open.
+                    try
+                    {
+                        System.Diagnostics.Process.Start(sDownloadDirectory);
+                    }
+                    catch (Exception ex)
+                    {
+                        oErrorLog.Write("btnOpenFolder_Click", ex.Message);
+                    }
                 }
             }
 

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -66,6 +68,26 @@ namespace YouTubeDownloader.Tests
                 Assert.Equal("3 MB", oListed.Cells["nSize"].Value);
                 Assert.Equal(oCompleted.FileName, oListed.Cells["FileName"].Value);
                 Assert.Equal("Paused", oPaused.Cells["Status"].Value);
+            }
+        }
+
+        [Fact]
+        public void OpenFolder_OfADeletedFolder_LeavesTheWindowOpen()
+        {
+            VideoDownloader oCompleted = Completed("movedaway");
+            Directory.Delete(oCompleted.Location, true);
+
+            using (frmHistory oForm = new frmHistory())
+            {
+                DataGridView gvList = (DataGridView)typeof(frmHistory).GetField("gvDownloadList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
+                gvList.ClearSelection();
+                foreach (DataGridViewRow oRow in gvList.Rows)
+                {
+                    oRow.Selected = (string)oRow.Cells["Id"].Value == oCompleted.Id;
+                }
+                Assert.Equal(oCompleted.Id, gvList.SelectedRows[0].Cells["Id"].Value);
+
+                typeof(frmHistory).GetMethod("btnOpenFolder_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(oForm, new object[] { null, EventArgs.Empty });
             }
         }
     }

@@ -34,6 +34,8 @@ namespace YouTubeDownloader.Tests
             // Mono sets up Ctrl+C for a terminal only when TERM names one, as it does for a user;
             // CI may have TERM=dumb.
             oInfo.EnvironmentVariables["TERM"] = "xterm";
+            // The C locale, where Mono's Encoding.Default is ASCII.
+            oInfo.EnvironmentVariables["LC_ALL"] = "C";
             using (Process oProcess = Process.Start(oInfo))
             {
                 StringBuilder sOutput = new StringBuilder();
@@ -122,7 +124,8 @@ namespace YouTubeDownloader.Tests
         public void Remove_PutsThePausedEntryInTheHistory()
         {
             oSites.Media("cliremove", "hd720", 300000);
-            VideoDownloader oDownloader = oSites.Downloader("http://www.youtube.com/watch?v=cliremove", "hd720");
+            string sFolder = Directory.CreateDirectory(Path.Combine(oSites.MediaFolder, "Café 中")).FullName;
+            VideoDownloader oDownloader = oSites.Downloader("http://www.youtube.com/watch?v=cliremove", "hd720", sFolder);
             oDownloader.ProgressChanged += (s, e) => oDownloader.Pause = true;
             Assert.Equal("Cancelled", oSites.Run(oDownloader));
 
@@ -132,6 +135,7 @@ namespace YouTubeDownloader.Tests
             VideoDownloader oRemoved = Program.LoadEntry(oDownloader.Id);
             Assert.True(oRemoved.History);
             Assert.Equal(VideoDownloader.enumDownloadState.Paused, oRemoved.DownloadState);
+            Assert.Equal(Path.Combine(sFolder, "cliremove_hd720.mp4"), oRemoved.FileName);
         }
 
         [Fact]
