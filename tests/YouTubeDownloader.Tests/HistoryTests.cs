@@ -24,6 +24,11 @@ namespace YouTubeDownloader.Tests
             return oDownloader;
         }
 
+        static DataGridView Grid(frmHistory oForm)
+        {
+            return (DataGridView)typeof(frmHistory).GetField("gvDownloadList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
+        }
+
         [Fact]
         public void EntryWithEmptyStatusAndLocation_LoadsBackWhole()
         {
@@ -52,7 +57,7 @@ namespace YouTubeDownloader.Tests
 
             using (frmHistory oForm = new frmHistory())
             {
-                DataGridView gvList = (DataGridView)typeof(frmHistory).GetField("gvDownloadList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
+                DataGridView gvList = Grid(oForm);
                 DataGridViewRow oListed = null;
                 DataGridViewRow oPaused = null;
                 foreach (DataGridViewRow oRow in gvList.Rows)
@@ -79,7 +84,7 @@ namespace YouTubeDownloader.Tests
 
             using (frmHistory oForm = new frmHistory())
             {
-                DataGridView gvList = (DataGridView)typeof(frmHistory).GetField("gvDownloadList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
+                DataGridView gvList = Grid(oForm);
                 gvList.ClearSelection();
                 foreach (DataGridViewRow oRow in gvList.Rows)
                 {
