@@ -528,27 +528,27 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(sTempVideoUrl);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 // Auto-redirect is on by default, so ResponseUri is the address the first request
                 // ended at. The page is fetched again from there, which also serves short links
                 // that StartDownload sends here.
-                httpWebRequest = (HttpWebRequest)WebRequest.Create(closestWebResponse.ResponseUri);
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(httpWebResponse.ResponseUri);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 // The page is read with Encoding.Default, the system ANSI code page, not the
                 // charset the server declares.
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
             }
             catch (Exception oEx)
@@ -987,15 +987,15 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
 
             }
@@ -1200,7 +1200,7 @@ namespace YouTubeDownloader
                 try
                 {
                     HttpWebRequest httpWebRequest_Html = null;
-                    HttpWebResponse closestWebResponse_Html = null;
+                    HttpWebResponse httpWebResponse_Html = null;
                     httpWebRequest_Html = (HttpWebRequest)WebRequest.Create(m_Videourl);
 
                     if (m_UseProxy)
@@ -1208,18 +1208,18 @@ namespace YouTubeDownloader
                         WebProxy wp = new WebProxy(m_Address, m_Port);
                         httpWebRequest_Html.Proxy = wp;
                     }
-                    closestWebResponse_Html = (HttpWebResponse)httpWebRequest_Html.GetResponse();
-                    StreamReader sr_Html = new StreamReader(closestWebResponse_Html.GetResponseStream(), Encoding.Default);
+                    httpWebResponse_Html = (HttpWebResponse)httpWebRequest_Html.GetResponse();
+                    StreamReader sr_Html = new StreamReader(httpWebResponse_Html.GetResponseStream(), Encoding.Default);
                     strSource = sr_Html.ReadToEnd();
 
                     VideoId = oMatch.Groups[1].Value;
                     string uri = "http://player.vimeo.com/config/" + VideoId;
                     HttpWebRequest httpWebRequest = null;
-                    HttpWebResponse closestWebResponse = null;
+                    HttpWebResponse httpWebResponse = null;
                     httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
                     httpWebRequest.UserAgent = "Mozilla/5.0";
-                    closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                    httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                     strSource = sr.ReadToEnd();
                 }
                 catch (Exception oEx)
@@ -1406,15 +1406,15 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
             }
             catch (Exception oEx)
@@ -1635,7 +1635,7 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 string temp = m_Videourl.ToLower();
                 if (!temp.Contains("dailymotion.com/embed"))
                 {
@@ -1647,8 +1647,8 @@ namespace YouTubeDownloader
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
             }
             catch (Exception oEx)
@@ -1829,7 +1829,7 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 httpWebRequest.UserAgent = "Mozilla/5.0";
                 if (m_UseProxy)
@@ -1837,8 +1837,8 @@ namespace YouTubeDownloader
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
             }
             catch (Exception oEx)
@@ -2081,7 +2081,7 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 httpWebRequest.UserAgent = "Mozilla/5.0";
                 if (m_UseProxy)
@@ -2089,8 +2089,8 @@ namespace YouTubeDownloader
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
             }
             catch (Exception oEx)
@@ -2363,7 +2363,7 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 httpWebRequest.UserAgent = "Mozilla/5.0";
                 if (m_UseProxy)
@@ -2371,8 +2371,8 @@ namespace YouTubeDownloader
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
 
             }
@@ -2536,7 +2536,7 @@ namespace YouTubeDownloader
             try
             {
                 HttpWebRequest httpWebRequest = null;
-                HttpWebResponse closestWebResponse = null;
+                HttpWebResponse httpWebResponse = null;
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(m_Videourl);
                 httpWebRequest.UserAgent = "Mozilla/5.0";
                 if (m_UseProxy)
@@ -2544,8 +2544,8 @@ namespace YouTubeDownloader
                     WebProxy wp = new WebProxy(m_Address, m_Port);
                     httpWebRequest.Proxy = wp;
                 }
-                closestWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(closestWebResponse.GetResponseStream(), Encoding.Default);
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
                 strSource = sr.ReadToEnd();
 
             }
