@@ -574,7 +574,7 @@ namespace YouTubeDownloader
                 }
                 string sDownloadUrl = string.Empty;
 
-                string nTitle = string.Empty;
+                string sVideoTitle = string.Empty;
                 // Pages without "video_id" are not parsed. The method ends with no event and an
                 // unchanged state.
                 if (strSource.IndexOf("video_id") > -1)
@@ -592,7 +592,7 @@ namespace YouTubeDownloader
                         // becomes part of the output path. Escaping keeps characters such as \
                         // literal inside the character class. For example, "a:b?c" becomes "abc".
                         sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
-                        m_VideoTitle = nTitle = sTitle;
+                        m_VideoTitle = sVideoTitle = sTitle;
                     }
 
                     oMatch = Regex.Match(strSource, "<meta property=\"og:image\" content=\"(.*?)\">", RegexOptions.IgnoreCase);
@@ -695,16 +695,16 @@ namespace YouTubeDownloader
                         {
                             m_FileName = m_DownloadFileName = sTitle;
                         }
-                        // The title is restored from nTitle, the decoded title before invalid
-                        // characters were stripped.
-                        m_VideoTitle = nTitle;
+                        // sTitle is now the output path, so the title is set again from
+                        // sVideoTitle, the decoded title with invalid characters already stripped.
+                        m_VideoTitle = sVideoTitle;
                         m_DownloadState = enumDownloadState.Downloading;
                         // The state is saved as Downloading with the final URL and file name
                         // before Start, so a later resume has both.
                         SaveDetail();
                         if (DownloadStarted != null)
                         {
-                            DownloadStarted(this, nTitle, m_ImagePath);
+                            DownloadStarted(this, sVideoTitle, m_ImagePath);
                         }
                         Start();
                     }
@@ -1020,7 +1020,7 @@ namespace YouTubeDownloader
                 }
                 string sDownloadUrl = string.Empty;
 
-                string nTitle = string.Empty;
+                string sVideoTitle = string.Empty;
 
                 Match oMatch = Regex.Match(strSource, "<meta name=\"title\" content=\"(.*?)\"[ ]{0,}(>|/>)", RegexOptions.IgnoreCase);
 
@@ -1030,7 +1030,7 @@ namespace YouTubeDownloader
                     sTitle = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
                     string sInvalid = new string(Path.GetInvalidFileNameChars());
                     sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
-                    m_VideoTitle = nTitle = sTitle;
+                    m_VideoTitle = sVideoTitle = sTitle;
                 }
 
                 oMatch = Regex.Match(strSource, "<meta property=\"og:image\" content=\"(.*?)\"[ ]{0,}(>|/>)", RegexOptions.IgnoreCase);
@@ -1168,12 +1168,12 @@ namespace YouTubeDownloader
                     {
                         m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = nTitle;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, nTitle, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
 
@@ -1234,7 +1234,7 @@ namespace YouTubeDownloader
                     SaveDetail();
                     return;
                 }
-                string title = string.Empty;
+                string sVideoTitle = string.Empty;
                 try
                 {
                     if (m_DownloadState == enumDownloadState.ErrorOccured)
@@ -1257,7 +1257,7 @@ namespace YouTubeDownloader
                             if (hashVideo.ContainsKey("title"))
                             {
                                 sTitle = Convert.ToString(hashVideo["title"]);
-                                m_VideoTitle = title =sTitle;
+                                m_VideoTitle = sVideoTitle = sTitle;
                                 string sInvalid = new string(Path.GetInvalidFileNameChars());
                                 sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                             }
@@ -1371,12 +1371,12 @@ namespace YouTubeDownloader
                         {
                             m_FileName = m_DownloadFileName = sTitle;
                         }
-                        m_VideoTitle = title;
+                        m_VideoTitle = sVideoTitle;
                         m_DownloadState = enumDownloadState.Downloading;
                         SaveDetail();
                         if (DownloadStarted != null)
                         {
-                            DownloadStarted(this, title, m_ImagePath);
+                            DownloadStarted(this, sVideoTitle, m_ImagePath);
                         }
                         Start();
                     }
@@ -1396,7 +1396,7 @@ namespace YouTubeDownloader
         void StartDownloadDailyMotion_old()
         {
             string sPattern = "\\(\"sequence\",[ :]{1,}\"(.*?)\"\\)";
-            string sValue = string.Empty;
+            string sVideoTitle = string.Empty;
             string sLdURL = string.Empty;
             string sSdURL = string.Empty;
             string sHqURL = string.Empty;
@@ -1442,7 +1442,7 @@ namespace YouTubeDownloader
                 if (oMatch != null)
                 {
                     sTitle = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
-                    m_VideoTitle = sValue = sTitle;
+                    m_VideoTitle = sVideoTitle = sTitle;
                     string sInvalid = new string(Path.GetInvalidFileNameChars());
                     sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                 }
@@ -1598,12 +1598,12 @@ namespace YouTubeDownloader
                     {
                         m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sValue;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sValue, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
                 }
@@ -1625,7 +1625,7 @@ namespace YouTubeDownloader
             // object that closes the info object.
             string sPattern = @"info[ ]{0,1}=[ ]{0,1}(\{.*?\}\})";
 
-            string sValue = string.Empty;
+            string sVideoTitle = string.Empty;
             string sLdURL = string.Empty;
             string sSdURL = string.Empty;
             string sHqURL = string.Empty;
@@ -1681,7 +1681,7 @@ namespace YouTubeDownloader
                 if (oMatch != null)
                 {
                     sTitle = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
-                    m_VideoTitle = sValue = sTitle;
+                    m_VideoTitle = sVideoTitle = sTitle;
                     string sInvalid = new string(Path.GetInvalidFileNameChars());
                     sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                 }
@@ -1698,10 +1698,10 @@ namespace YouTubeDownloader
                     object json = cJson.JsonDecode(sDecodedUrl);
                     Hashtable oHashBody = (Hashtable)json;
                     // The JSON title is used only if neither og:title nor <title> gave one.
-                    if (oHashBody.ContainsKey("title") && string.IsNullOrEmpty(sValue))
+                    if (oHashBody.ContainsKey("title") && string.IsNullOrEmpty(sVideoTitle))
                     {
                         sTitle = HttpUtility.HtmlDecode(Convert.ToString(oHashBody["title"]));
-                        m_VideoTitle = sValue = sTitle;
+                        m_VideoTitle = sVideoTitle = sTitle;
                         string sInvalid = new string(Path.GetInvalidFileNameChars());
                         sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                     }
@@ -1801,12 +1801,12 @@ namespace YouTubeDownloader
                     {
                         m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sValue;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sValue, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
                 }
@@ -1824,7 +1824,7 @@ namespace YouTubeDownloader
         void StartDownloadMetacafe_old()
         {
             string sPattern = "<!--\\[if !IE\\]>.*?mediadata=(.*?)&";
-            string sValue = string.Empty;
+            string sVideoTitle = string.Empty;
 
             try
             {
@@ -1860,7 +1860,7 @@ namespace YouTubeDownloader
                     return;
                 }
 
-                string sDownloadUrl = string.Empty;
+                string sTitle = string.Empty;
                 // Singleline lets ".*?" cross line breaks between the conditional comment and
                 // mediadata.
                 Match oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -1882,12 +1882,10 @@ namespace YouTubeDownloader
 
                             if (oMatch != null)
                             {
-                                // Here sDownloadUrl holds the cleaned title. It later becomes the
-                                // output path, while sDownUrl holds the stream URL.
-                                sDownloadUrl = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
-                                m_VideoTitle = sValue = sDownloadUrl;
+                                sTitle = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
+                                m_VideoTitle = sVideoTitle = sTitle;
                                 string sInvalid = new string(Path.GetInvalidFileNameChars());
-                                sDownloadUrl = Regex.Replace(sDownloadUrl, "[" + Regex.Escape(sInvalid) + "]", "");
+                                sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                             }
                             string sDownloadUrlTemp = string.Empty;
                             string sDownloadUrlTemp1 = string.Empty;
@@ -2039,8 +2037,8 @@ namespace YouTubeDownloader
                             }
                         }
                     }
-                    sDownloadUrl = Path.Combine(m_Location, sDownloadUrl + "_" + m_QualityWithoutSpace + sVideoType);
-                    sDownloadUrl = GetUniqueFileName(sDownloadUrl);
+                    sTitle = Path.Combine(m_Location, sTitle + "_" + m_QualityWithoutSpace + sVideoType);
+                    sTitle = GetUniqueFileName(sTitle);
 
                     m_DownloadUrl = sDownUrl;
                     if (!string.IsNullOrEmpty(m_DownloadFileName) & m_Resume)
@@ -2049,14 +2047,14 @@ namespace YouTubeDownloader
                     }
                     else
                     {
-                        m_FileName = m_DownloadFileName = sDownloadUrl;
+                        m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sValue;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sValue, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
                 }
@@ -2076,7 +2074,7 @@ namespace YouTubeDownloader
         void StartDownloadMetacafe()
         {
             string sPattern = @"flashVarsCache[ ]{0,}=[ ]{0,}(\{.*?\});";
-            string sValue = string.Empty;
+            string sVideoTitle = string.Empty;
 
             try
             {
@@ -2112,7 +2110,7 @@ namespace YouTubeDownloader
                     return;
                 }
 
-                string sDownloadUrl = string.Empty;
+                string sTitle = string.Empty;
                 Match oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
@@ -2162,12 +2160,10 @@ namespace YouTubeDownloader
 
                             if (oMatch != null)
                             {
-                                // Here sDownloadUrl holds the cleaned title. It later becomes the
-                                // output path, while sDownUrl holds the stream URL.
-                                sDownloadUrl = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
-                                m_VideoTitle = sValue = sDownloadUrl;
+                                sTitle = HttpUtility.HtmlDecode(oMatch.Groups[1].ToString());
+                                m_VideoTitle = sVideoTitle = sTitle;
                                 string sInvalid = new string(Path.GetInvalidFileNameChars());
-                                sDownloadUrl = Regex.Replace(sDownloadUrl, "[" + Regex.Escape(sInvalid) + "]", "");
+                                sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                             }
                             string sDownloadUrlTemp = string.Empty;
                             string sDownloadUrlTemp1 = string.Empty;
@@ -2321,8 +2317,8 @@ namespace YouTubeDownloader
                             }
                         }
                     }
-                    sDownloadUrl = Path.Combine(m_Location, sDownloadUrl + "_" + m_QualityWithoutSpace + sVideoType);
-                    sDownloadUrl = GetUniqueFileName(sDownloadUrl);
+                    sTitle = Path.Combine(m_Location, sTitle + "_" + m_QualityWithoutSpace + sVideoType);
+                    sTitle = GetUniqueFileName(sTitle);
 
                     m_DownloadUrl = sDownUrl;
                     if (!string.IsNullOrEmpty(m_DownloadFileName) & m_Resume)
@@ -2331,14 +2327,14 @@ namespace YouTubeDownloader
                     }
                     else
                     {
-                        m_FileName = m_DownloadFileName = sDownloadUrl;
+                        m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sValue;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sValue, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
                 }
@@ -2356,10 +2352,10 @@ namespace YouTubeDownloader
         /// </summary>
         void StartDownloadFacebook_old()
         {
-            string sHDChunk = string.Empty;
-            string sAltChunk = string.Empty;
-            string sSD1Chunk = string.Empty;
-            string sSD2Chunk = string.Empty;
+            string sHDUrl = string.Empty;
+            string sLowUrl = string.Empty;
+            string sSDUrl = string.Empty;
+            string sTitle = string.Empty;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -2394,57 +2390,57 @@ namespace YouTubeDownloader
                 {
                     return;
                 }
-                string sTitle = string.Empty;
+                string sVideoTitle = string.Empty;
                 string sPattern = "\\[\"highqual_src\",\"(.*?)\"\\]";
                 Match oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
-                    sHDChunk = oMatch.Groups[1].Value;
-                    sHDChunk = DecodedUrl(sHDChunk);
+                    sHDUrl = oMatch.Groups[1].Value;
+                    sHDUrl = DecodedUrl(sHDUrl);
                 }
                 sPattern = "\\[\"lowqual_src\",\"(.*?)\"\\]";
                 oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
-                    sAltChunk = oMatch.Groups[1].Value;
-                    sAltChunk = DecodedUrl(sAltChunk);
+                    sLowUrl = oMatch.Groups[1].Value;
+                    sLowUrl = DecodedUrl(sLowUrl);
                 }
                 sPattern = "\\[\"video_src\",\"(.*?)\"\\]";
                 oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
-                    sSD1Chunk = oMatch.Groups[1].Value;
-                    sSD1Chunk = DecodedUrl(sSD1Chunk);
+                    sSDUrl = oMatch.Groups[1].Value;
+                    sSDUrl = DecodedUrl(sSDUrl);
                 }
 
                 sPattern = "\\[\"video_title\",\"(.*?)\"\\]";
                 oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
-                    sTitle = oMatch.Groups[1].Value;
-                    sTitle = DecodedUrl(sTitle);
+                    sVideoTitle = oMatch.Groups[1].Value;
+                    sVideoTitle = DecodedUrl(sVideoTitle);
                 }
 
-                if (!string.IsNullOrEmpty(sTitle))
+                if (!string.IsNullOrEmpty(sVideoTitle))
                 {
-                    // sSD2Chunk becomes the file-name-safe title. It is later replaced by the full
+                    // sTitle becomes the file-name-safe title. It is later replaced by the full
                     // output path.
-                    sSD2Chunk = HttpUtility.HtmlDecode(sTitle);
-                    m_VideoTitle = sTitle = sSD2Chunk;
+                    sTitle = HttpUtility.HtmlDecode(sVideoTitle);
+                    m_VideoTitle = sVideoTitle = sTitle;
                     string sInvalid = new string(Path.GetInvalidFileNameChars());
-                    sSD2Chunk = Regex.Replace(sSD2Chunk, "[" + Regex.Escape(sInvalid) + "]", "");
+                    sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                 }
-                if (!string.IsNullOrEmpty(sHDChunk))
+                if (!string.IsNullOrEmpty(sHDUrl))
                 {
-                    oTable.Rows.Add(sHDChunk, "mp4", "large", 480);
+                    oTable.Rows.Add(sHDUrl, "mp4", "large", 480);
                 }
-                if (!string.IsNullOrEmpty(sSD1Chunk))
+                if (!string.IsNullOrEmpty(sSDUrl))
                 {
-                    oTable.Rows.Add(sSD1Chunk, "mp4", "medium", 360);
+                    oTable.Rows.Add(sSDUrl, "mp4", "medium", 360);
                 }
-                if (!string.IsNullOrEmpty(sAltChunk))
+                if (!string.IsNullOrEmpty(sLowUrl))
                 {
-                    oTable.Rows.Add(sAltChunk, "mp4", "small", 240);
+                    oTable.Rows.Add(sLowUrl, "mp4", "small", 240);
                 }
                 if (oTable.Rows.Count > 0)
                 {
@@ -2494,8 +2490,8 @@ namespace YouTubeDownloader
                             }
                         }
                     }
-                    sSD2Chunk = Path.Combine(m_Location, sSD2Chunk + "_" + m_QualityWithoutSpace + sVideoType);
-                    sSD2Chunk = GetUniqueFileName(sSD2Chunk);
+                    sTitle = Path.Combine(m_Location, sTitle + "_" + m_QualityWithoutSpace + sVideoType);
+                    sTitle = GetUniqueFileName(sTitle);
 
                     m_DownloadUrl = sDownUrl;
                     if (!string.IsNullOrEmpty(m_DownloadFileName) & m_Resume)
@@ -2504,14 +2500,14 @@ namespace YouTubeDownloader
                     }
                     else
                     {
-                        m_FileName = m_DownloadFileName = sSD2Chunk;
+                        m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sTitle;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sTitle, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
                     Start();
                 }
@@ -2529,10 +2525,10 @@ namespace YouTubeDownloader
         /// </summary>
         void StartDownloadFacebook()
         {
-            string sHDChunk = string.Empty;
-            string sAltChunk = string.Empty;
-            string sSD1Chunk = string.Empty;
-            string sSD2Chunk = string.Empty;
+            string sHDUrl = string.Empty;
+            string sLowUrl = string.Empty;
+            string sSDUrl = string.Empty;
+            string sTitle = string.Empty;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -2567,7 +2563,7 @@ namespace YouTubeDownloader
                 {
                     return;
                 }
-                string sTitle = string.Empty;
+                string sVideoTitle = string.Empty;
                 string sPattern = "\\[\"params\",\"(.*?)\\\"]";
                 Match oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
@@ -2587,11 +2583,11 @@ namespace YouTubeDownloader
                             {
                                 if (oTempHash.ContainsKey("hd_src") && oTempHash["hd_src"] != null)
                                 {
-                                    sHDChunk = Convert.ToString(oTempHash["hd_src"]);
+                                    sHDUrl = Convert.ToString(oTempHash["hd_src"]);
                                 }
                                 if (oTempHash.ContainsKey("sd_src") && oTempHash["sd_src"] != null)
                                 {
-                                    sSD1Chunk = Convert.ToString(oTempHash["sd_src"]);
+                                    sSDUrl = Convert.ToString(oTempHash["sd_src"]);
                                 }
                             }
                         }
@@ -2604,31 +2600,31 @@ namespace YouTubeDownloader
                 oMatch = Regex.Match(strSource, sPattern, RegexOptions.IgnoreCase);
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value) && oMatch.Groups.Count > 1)
                 {
-                    sTitle = oMatch.Groups[1].Value;
-                    sTitle = DecodedUrl(sTitle);
-                    sTitle = sTitle.Replace("|", string.Empty);
-                    sTitle = sTitle.Trim();
+                    sVideoTitle = oMatch.Groups[1].Value;
+                    sVideoTitle = DecodedUrl(sVideoTitle);
+                    sVideoTitle = sVideoTitle.Replace("|", string.Empty);
+                    sVideoTitle = sVideoTitle.Trim();
                 }
 
-                if (!string.IsNullOrEmpty(sTitle))
+                if (!string.IsNullOrEmpty(sVideoTitle))
                 {
-                    sSD2Chunk = HttpUtility.HtmlDecode(sTitle);
-                    m_VideoTitle = sTitle = sSD2Chunk;
+                    sTitle = HttpUtility.HtmlDecode(sVideoTitle);
+                    m_VideoTitle = sVideoTitle = sTitle;
                     string sInvalid = new string(Path.GetInvalidFileNameChars());
-                    sSD2Chunk = Regex.Replace(sSD2Chunk, "[" + Regex.Escape(sInvalid) + "]", "");
+                    sTitle = Regex.Replace(sTitle, "[" + Regex.Escape(sInvalid) + "]", "");
                 }
-                if (!string.IsNullOrEmpty(sHDChunk))
+                if (!string.IsNullOrEmpty(sHDUrl))
                 {
                     // The HD source is stored as large at 480, and the SD source as medium at 360.
-                    oTable.Rows.Add(sHDChunk, "mp4", "large", 480);
+                    oTable.Rows.Add(sHDUrl, "mp4", "large", 480);
                 }
-                if (!string.IsNullOrEmpty(sSD1Chunk))
+                if (!string.IsNullOrEmpty(sSDUrl))
                 {
-                    oTable.Rows.Add(sSD1Chunk, "mp4", "medium", 360);
+                    oTable.Rows.Add(sSDUrl, "mp4", "medium", 360);
                 }
-                if (!string.IsNullOrEmpty(sAltChunk))
+                if (!string.IsNullOrEmpty(sLowUrl))
                 {
-                    oTable.Rows.Add(sAltChunk, "mp4", "small", 240);
+                    oTable.Rows.Add(sLowUrl, "mp4", "small", 240);
                 }
                 if (oTable.Rows.Count > 0)
                 {
@@ -2678,8 +2674,8 @@ namespace YouTubeDownloader
                             }
                         }
                     }
-                    sSD2Chunk = Path.Combine(m_Location, sSD2Chunk + "_" + m_QualityWithoutSpace + sVideoType);
-                    sSD2Chunk = GetUniqueFileName(sSD2Chunk);
+                    sTitle = Path.Combine(m_Location, sTitle + "_" + m_QualityWithoutSpace + sVideoType);
+                    sTitle = GetUniqueFileName(sTitle);
 
                     m_DownloadUrl = sDownUrl;
                     if (!string.IsNullOrEmpty(m_DownloadFileName) & m_Resume)
@@ -2688,14 +2684,14 @@ namespace YouTubeDownloader
                     }
                     else
                     {
-                        m_FileName = m_DownloadFileName = sSD2Chunk;
+                        m_FileName = m_DownloadFileName = sTitle;
                     }
-                    m_VideoTitle = sTitle;
+                    m_VideoTitle = sVideoTitle;
                     m_DownloadState = enumDownloadState.Downloading;
                     SaveDetail();
                     if (DownloadStarted != null)
                     {
-                        DownloadStarted(this, sTitle, m_ImagePath);
+                        DownloadStarted(this, sVideoTitle, m_ImagePath);
                     }
 
                     // A separate request to the media URL is sent before Start. Its response is
