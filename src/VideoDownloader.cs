@@ -523,13 +523,13 @@ namespace YouTubeDownloader
             // with a built watch URL.
             StartDownloadYoutube(m_Videourl);
         }
-        void StartDownloadYoutube(string sTempVideoUrl)
+        void StartDownloadYoutube(string sVideoUrl)
         {
             try
             {
                 HttpWebRequest httpWebRequest = null;
                 HttpWebResponse httpWebResponse = null;
-                httpWebRequest = (HttpWebRequest)WebRequest.Create(sTempVideoUrl);
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(sVideoUrl);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
@@ -926,7 +926,7 @@ namespace YouTubeDownloader
                                 }
 
                                 string sParams = GetMatchedValue(sDecodedMap, "sparams=(.*?)(&|$)");
-                                string sIti = GetMatchedValue(sDecodedMap, "itag=(.*?)(&|$)");
+                                string sItag = GetMatchedValue(sDecodedMap, "itag=(.*?)(&|$)");
                                 string sQuality = GetMatchedValue(sDecodedMap, "quality=(.*?)(&|$)");
                                 string sType = GetMatchedValue(sDecodedMap, "type=(.*?)(&|$)");
                                 string sRatebypass = GetMatchedValue(sDecodedMap, "ratebypass=(.*?)(&|$)");
@@ -958,14 +958,14 @@ namespace YouTubeDownloader
                                 // Rebuilds the stream URL from the base URL plus all parsed
                                 // parameters in a fixed order, with the signature passed as
                                 // "signature".
-                                string sTemp = string.Format("{0}itag={1}&ratebypass={2}&upn={3}&key={4}&ip={5}&mt={6}&fexp={7}&newshard={8}&expire={9}&id={10}&sver={11}&ms={12}&cp={13}&ipbits={14}&mv={15}{16}&sparams={17}&source={18}&type={19}&signature={20}&fallback_host={21}&quality={22}", sUrl, sIti, sRatebypass, sUPN, sKey, sIP, sMt, sFexp, sNewshard, sParamExpire, sId, sVersion, sMS, sCp, sIpBits, sMV, sGcrText, sParams, sSource, sType, sSignature, sFallBackHost, sQuality);
+                                string sStreamUrl = string.Format("{0}itag={1}&ratebypass={2}&upn={3}&key={4}&ip={5}&mt={6}&fexp={7}&newshard={8}&expire={9}&id={10}&sver={11}&ms={12}&cp={13}&ipbits={14}&mv={15}{16}&sparams={17}&source={18}&type={19}&signature={20}&fallback_host={21}&quality={22}", sUrl, sItag, sRatebypass, sUPN, sKey, sIP, sMt, sFexp, sNewshard, sParamExpire, sId, sVersion, sMS, sCp, sIpBits, sMV, sGcrText, sParams, sSource, sType, sSignature, sFallBackHost, sQuality);
                                 if (oResolutionValue.ContainsKey(sQuality))
                                 {
                                     // A type such as "video/mp4; codecs=..." gives "mp4". A type
                                     // without ";" after the subtype gives an empty string, and
                                     // GetDownloadUrl never picks such a row.
                                     string sMapType = GetMatchedValue(sType, "video/(.*?);");
-                                    oTable.Rows.Add(sTemp, sMapType, sQuality, oResolutionValue[sQuality]);
+                                    oTable.Rows.Add(sStreamUrl, sMapType, sQuality, oResolutionValue[sQuality]);
                                 }
                             }
                         }
@@ -1066,7 +1066,7 @@ namespace YouTubeDownloader
                 {
                     // JavaScript \xHH escapes are turned into their characters, for example "\x3a"
                     // into ":".
-                    sJSon = Regex.Replace(sJSon, @"\\x([0-9a-f][0-9a-f])", MatchEvaluter, RegexOptions.IgnoreCase);
+                    sJSon = Regex.Replace(sJSon, @"\\x([0-9a-f][0-9a-f])", DecodeHexEscape, RegexOptions.IgnoreCase);
                 }
 
                 if (sJSon != null)
@@ -1084,9 +1084,9 @@ namespace YouTubeDownloader
                             Match mMatch1 = Regex.Match(sMatchValue, sPattern, RegexOptions.IgnoreCase);
                             if (mMatch1 != null && !string.IsNullOrEmpty(mMatch1.Value))
                             {
-                                string sFormateCode = mMatch1.Groups[1].Value;
+                                string sFormatCode = mMatch1.Groups[1].Value;
                                 string sUrl = mMatch1.Groups[2].Value;
-                                sUrl = Regex.Replace(sUrl, @"\\x([0-9a-f][0-9a-f])", MatchEvaluter, RegexOptions.IgnoreCase);
+                                sUrl = Regex.Replace(sUrl, @"\\x([0-9a-f][0-9a-f])", DecodeHexEscape, RegexOptions.IgnoreCase);
 
                                 string sWidth = mMatch1.Groups[3].Value;
                                 string sHeight = mMatch1.Groups[4].Value;
@@ -1100,14 +1100,14 @@ namespace YouTubeDownloader
 
                                 // A format code that is not an integer throws here. Codes outside
                                 // 101 to 104 are skipped.
-                                if (oResolutionValueBing.ContainsKey(Convert.ToInt32(sFormateCode)))
+                                if (oResolutionValueBing.ContainsKey(Convert.ToInt32(sFormatCode)))
                                 {
                                     // For Bing rows the VideoResolutionNumber column holds the
                                     // format code, 101 to 104, not a pixel height. The
                                     // "bestavailable" choice in GetDownloadUrl only sorts by this
                                     // column, so it still picks 104, mapped to hd720, as the
                                     // highest.
-                                    oTable.Rows.Add(sUrl, sExtension, oResolutionValueBing[Convert.ToInt32(sFormateCode)], Convert.ToInt32(sFormateCode));
+                                    oTable.Rows.Add(sUrl, sExtension, oResolutionValueBing[Convert.ToInt32(sFormatCode)], Convert.ToInt32(sFormatCode));
 
                                 }
                             }
@@ -1484,9 +1484,9 @@ namespace YouTubeDownloader
                             if (oHash.Contains("sequenceList"))
                             {
                                 ArrayList oArrayListSequenceList = (ArrayList)oHash["sequenceList"];
-                                foreach (object oHandler in oArrayListSequenceList)
+                                foreach (object oSequenceItem in oArrayListSequenceList)
                                 {
-                                    Hashtable oHashTemp = (Hashtable)oHandler;
+                                    Hashtable oHashTemp = (Hashtable)oSequenceItem;
                                     if (oHashTemp.ContainsKey("name") && Convert.ToString(oHashTemp["name"]) == "main" && oHashTemp.ContainsKey("layerList"))
                                     {
                                         ArrayList oArrayLayerList = (ArrayList)oHashTemp["layerList"];
@@ -1636,12 +1636,12 @@ namespace YouTubeDownloader
             {
                 HttpWebRequest httpWebRequest = null;
                 HttpWebResponse httpWebResponse = null;
-                string temp = m_Videourl.ToLower();
-                if (!temp.Contains("dailymotion.com/embed"))
+                string sEmbedUrl = m_Videourl.ToLower();
+                if (!sEmbedUrl.Contains("dailymotion.com/embed"))
                 {
-                    temp = temp.Replace("dailymotion.com", "dailymotion.com/embed");
+                    sEmbedUrl = sEmbedUrl.Replace("dailymotion.com", "dailymotion.com/embed");
                 }
-                httpWebRequest = (HttpWebRequest)WebRequest.Create(temp);
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(sEmbedUrl);
                 if (m_UseProxy)
                 {
                     WebProxy wp = new WebProxy(m_Address, m_Port);
@@ -2137,12 +2137,12 @@ namespace YouTubeDownloader
                                     string sItemID = Convert.ToString(oHashBody["itemID"]);
                                     if (!string.IsNullOrEmpty(sItemID))
                                     {                                        
-                                        string sVideoUrl1 = "http://www.youtube.com/watch?v=" + sItemID;                                        
+                                        string sYoutubeUrl = "http://www.youtube.com/watch?v=" + sItemID;
                                         // The item is hosted on YouTube, so the whole YouTube path
                                         // runs for the built watch URL and this method ends.
                                         // m_Videourl and m_VideoWebsite keep their Metacafe
                                         // values.
-                                        StartDownloadYoutube(sVideoUrl1);
+                                        StartDownloadYoutube(sYoutubeUrl);
                                         return;
                                     }
                                 }
@@ -2734,8 +2734,7 @@ namespace YouTubeDownloader
         {
             string sDecodedUrl = string.Empty;
 
-            string sTemp1 = sUrl.Replace(@"\u0025", "%");
-            sDecodedUrl = HttpUtility.UrlDecode(sTemp1);
+            sDecodedUrl = HttpUtility.UrlDecode(sUrl.Replace(@"\u0025", "%"));
 
             return sDecodedUrl;
         }
@@ -2744,7 +2743,7 @@ namespace YouTubeDownloader
         /// Turns a two-digit hex escape into its character, for example "\x41" into "A". Only
         /// values 0 to 255 can occur.
         /// </summary>
-        private string MatchEvaluter(Match oMatch)
+        private string DecodeHexEscape(Match oMatch)
         {
             string sReturn = string.Empty;
             sReturn = ((char)int.Parse(oMatch.Groups[1].Value, NumberStyles.HexNumber)).ToString();
