@@ -636,11 +636,11 @@ namespace YouTubeDownloader
                         // The quality is inserted into a DataTable filter between single quotes,
                         // so it must not contain an apostrophe. With one, Select throws an
                         // EvaluateException.
-                        DataRow[] dataRow_selectPath1 = oTable.Select("VideoResolution='" + m_QualityWithoutSpace + "'");
-                        string sType = string.Empty;
+                        DataRow[] oQualityRows = oTable.Select("VideoResolution='" + m_QualityWithoutSpace + "'");
+                        string sSelectedQuality = string.Empty;
                         string sFileType = string.Empty;
 
-                        if (dataRow_selectPath1 != null)
+                        if (oQualityRows != null)
                         {
                             sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                         }
@@ -651,7 +651,7 @@ namespace YouTubeDownloader
                             // The error for an empty table is also only raised on this path.
                             if (QualityNotAvailable != null)
                             {
-                                sType = m_QualityWithoutSpace;
+                                sSelectedQuality = m_QualityWithoutSpace;
                                 if (oTable != null && oTable.Rows.Count > 0)
                                 {
                                     // The handler receives the table of parsed rows and may
@@ -659,8 +659,8 @@ namespace YouTubeDownloader
                                     // stripped from its answer before the second lookup. If the
                                     // handler leaves the value unchanged, the second lookup
                                     // returns the same empty URL.
-                                    QualityNotAvailable(this, oTable, ref sType);
-                                    m_QualityWithoutSpace = Regex.Replace(sType, "[ ]", "");
+                                    QualityNotAvailable(this, oTable, ref sSelectedQuality);
+                                    m_QualityWithoutSpace = Regex.Replace(sSelectedQuality, "[ ]", "");
                                     sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                                 }
                                 else
@@ -1122,12 +1122,12 @@ namespace YouTubeDownloader
                     // Unlike the YouTube path, this runs even when no row was found. With a
                     // handler attached, the empty table then raises the VideoDownload_ErrorOccured
                     // error.
-                    DataRow[] dataRow_selectPath1 = oTable.Select("VideoResolution='" + m_QualityWithoutSpace + "'");
+                    DataRow[] oQualityRows = oTable.Select("VideoResolution='" + m_QualityWithoutSpace + "'");
 
-                    string sType = string.Empty;
+                    string sSelectedQuality = string.Empty;
                     string sFileType = string.Empty;
 
-                    if (dataRow_selectPath1 != null)
+                    if (oQualityRows != null)
                     {
                         sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                     }
@@ -1136,11 +1136,11 @@ namespace YouTubeDownloader
                     {
                         if (QualityNotAvailable != null)
                         {
-                            sType = m_QualityWithoutSpace;
+                            sSelectedQuality = m_QualityWithoutSpace;
                             if (oTable != null && oTable.Rows.Count > 0)
                             {
-                                QualityNotAvailable(this, oTable, ref sType);
-                                m_QualityWithoutSpace = Regex.Replace(sType, "[ ]", "");
+                                QualityNotAvailable(this, oTable, ref sSelectedQuality);
+                                m_QualityWithoutSpace = Regex.Replace(sSelectedQuality, "[ ]", "");
                                 sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                             }
                             else
@@ -2864,31 +2864,31 @@ namespace YouTubeDownloader
                 // "hd720". Rows with 0 or a negative number are never chosen this way.
                 if (sSelectedQuality.ToLower() == "bestavailable")
                 {
-                    DataRow[] dataRow_tempfile = oTable.Select("VideoResolutionNumber >0", "VideoResolutionNumber desc");
-                    if (dataRow_tempfile != null && dataRow_tempfile.Length > 0)
+                    DataRow[] oRowsByResolution = oTable.Select("VideoResolutionNumber >0", "VideoResolutionNumber desc");
+                    if (oRowsByResolution != null && oRowsByResolution.Length > 0)
                     {
-                        sSelectedQuality = dataRow_tempfile[0].ItemArray[2].ToString();
+                        sSelectedQuality = oRowsByResolution[0].ItemArray[2].ToString();
                     }
                 }
-                DataRow[] dataRow_selectPath = oTable.Select("VideoResolution='" + sSelectedQuality + "'");
+                DataRow[] oQualityRows = oTable.Select("VideoResolution='" + sSelectedQuality + "'");
 
-                foreach (DataRow dataRow_show in dataRow_selectPath)
+                foreach (DataRow oRow in oQualityRows)
                 {
-                    if (dataRow_show.ItemArray[1].ToString().ToLower() == "mp4")
+                    if (oRow.ItemArray[1].ToString().ToLower() == "mp4")
                     {
-                        MP4DownUrl = dataRow_show.ItemArray[0].ToString();
+                        MP4DownUrl = oRow.ItemArray[0].ToString();
                     }
-                    else if (dataRow_show.ItemArray[1].ToString().ToLower() == "x-flv")
+                    else if (oRow.ItemArray[1].ToString().ToLower() == "x-flv")
                     {
-                        FLVDownUrl = dataRow_show.ItemArray[0].ToString();
+                        FLVDownUrl = oRow.ItemArray[0].ToString();
                     }
-                    else if (dataRow_show.ItemArray[1].ToString().ToLower() == "webm")
+                    else if (oRow.ItemArray[1].ToString().ToLower() == "webm")
                     {
-                        WEBMDownUrl = dataRow_show.ItemArray[0].ToString();
+                        WEBMDownUrl = oRow.ItemArray[0].ToString();
                     }
-                    else if (dataRow_show.ItemArray[1].ToString().ToLower() == "m4v")
+                    else if (oRow.ItemArray[1].ToString().ToLower() == "m4v")
                     {
-                        M4VDownUrl = dataRow_show.ItemArray[0].ToString();
+                        M4VDownUrl = oRow.ItemArray[0].ToString();
                     }
 
                 }
