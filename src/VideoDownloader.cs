@@ -630,7 +630,6 @@ namespace YouTubeDownloader
                         // "BestAvailable", which GetDownloadUrl matches without regard to case.
                         if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                         {
-                            m_QualityWithoutSpace = m_Quality;
                             m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                         }
                         // The quality is inserted into a DataTable filter between single quotes,
@@ -1047,7 +1046,6 @@ namespace YouTubeDownloader
                 string sPattern = "videofiles:[ ]{1,}(\\[.*?])";
                 MatchCollection matches = Regex.Matches(sHtml, sPattern, RegexOptions.IgnoreCase);
 
-                string sMatch = string.Empty;
                 string sJSon = string.Empty;
 
                 // When several videofiles arrays exist, the last one found is used.
@@ -1055,7 +1053,6 @@ namespace YouTubeDownloader
                 {
                     if (match != null && !string.IsNullOrEmpty(match.Value))
                     {
-                        sMatch = match.Value;
                         if (match.Groups.Count > 1 && !string.IsNullOrEmpty(match.Groups[1].Value))
                         {
                             sJSon = match.Groups[1].Value;
@@ -1116,7 +1113,6 @@ namespace YouTubeDownloader
                     }
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
                     // Unlike the YouTube path, this runs even when no row was found. With a
@@ -1299,7 +1295,6 @@ namespace YouTubeDownloader
                     {
                         if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                         {
-                            m_QualityWithoutSpace = m_Quality;
                             m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                         }
                         string sDownUrl = string.Empty;
@@ -1552,14 +1547,11 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
-                    string sSelectedQualityLower;
                     string sFileType = string.Empty;
                     if (oTable.Rows.Count > 0)
                     {
-                        sSelectedQualityLower = m_QualityWithoutSpace.ToLower();
                         sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                     }
 
@@ -1691,12 +1683,11 @@ namespace YouTubeDownloader
 
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value))
                 {
-                    string sDecodedUrl = oMatch.Groups[1].Value;
+                    string sJSon = oMatch.Groups[1].Value;
 
 
 
-                    object json = cJson.JsonDecode(sDecodedUrl);
-                    Hashtable oHashBody = (Hashtable)json;
+                    Hashtable oHashBody = (Hashtable)cJson.JsonDecode(sJSon);
                     // The JSON title is used only if neither og:title nor <title> gave one.
                     if (oHashBody.ContainsKey("title") && string.IsNullOrEmpty(sVideoTitle))
                     {
@@ -1755,14 +1746,11 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
-                    string sSelectedQualityLower;
                     string sFileType = string.Empty;
                     if (oTable.Rows.Count > 0)
                     {
-                        sSelectedQualityLower = m_QualityWithoutSpace.ToLower();
                         sDownloadUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sFileType);
                     }
 
@@ -1983,7 +1971,6 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
                     string sDownUrl = string.Empty;
@@ -2261,7 +2248,6 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
                     string sDownUrl = string.Empty;
@@ -2446,7 +2432,6 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
                     string sDownUrl = string.Empty;
@@ -2460,7 +2445,6 @@ namespace YouTubeDownloader
                         }
                         else
                         {
-                            string sSelectedQualityLower = m_QualityWithoutSpace.ToLower();
                             sDownUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sVideoType);
 
                         }
@@ -2571,8 +2555,7 @@ namespace YouTubeDownloader
                     string sEncodedValue = oMatch.Groups[1].Value;
                     string sDecodedValue = DecodedUrl(sEncodedValue);
 
-                    object json = cJson.JsonDecode(sDecodedValue);
-                    Hashtable oHashBody = (Hashtable)json;
+                    Hashtable oHashBody = (Hashtable)cJson.JsonDecode(sDecodedValue);
                     if (oHashBody.ContainsKey("video_data"))
                     {
                         ArrayList arrList = (ArrayList)oHashBody["video_data"];
@@ -2630,7 +2613,6 @@ namespace YouTubeDownloader
                 {
                     if (string.IsNullOrEmpty(m_QualityWithoutSpace))
                     {
-                        m_QualityWithoutSpace = m_Quality;
                         m_QualityWithoutSpace = Regex.Replace(m_Quality, "[ ]", "");
                     }
                     string sDownUrl = string.Empty;
@@ -2644,7 +2626,6 @@ namespace YouTubeDownloader
                         }
                         else
                         {
-                            string sSelectedQualityLower = m_QualityWithoutSpace.ToLower();
                             sDownUrl = GetDownloadUrl(oTable, m_QualityWithoutSpace, ref sVideoType);
 
                         }
