@@ -1261,7 +1261,7 @@ namespace YouTubeDownloader
                             {
                                 // The "hd" flag is compared as a number. Only a value of exactly 1
                                 // adds the HD stream.
-                                double iHD = Convert.ToDouble((hashVideo["hd"]));
+                                double iHD = Convert.ToDouble(hashVideo["hd"]);
                                 if (iHD == 1)
                                 {
                                     bIncludeHD = true;

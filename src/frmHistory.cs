@@ -179,9 +179,7 @@ namespace YouTubeDownloader
         {
             try
             {
-                // Index 6 is the Progress column because of the order of the Columns.Add calls in
-                // the constructor. Reordering those calls changes which cell gets the bar.
-                if (e.RowIndex != -1 && e.ColumnIndex == 6 && e.Value != null)
+                if (e.RowIndex != -1 && e.ColumnIndex == gvDownloadList.Columns["Progress"].Index && e.Value != null)
                 {
                     Rectangle rect = e.CellBounds;
 
@@ -192,7 +190,7 @@ namespace YouTubeDownloader
                     int nValue = System.Convert.ToInt32(e.Value.ToString());
                     // The bar is scaled to the cell width. For example, a value of 40 in a 200 px
                     // cell fills 80 px.
-                    int nWidth = System.Convert.ToInt32((double)nValue * ((double)rect.Width / 100));
+                    int nWidth = System.Convert.ToInt32(nValue * ((double)rect.Width / 100));
                     Rectangle rectValue = new Rectangle(rect.X, rect.Y + 1, nWidth, rect.Height - 2);
                     ProgressBarRenderer.DrawHorizontalChunks(e.Graphics, rectValue);
 
