@@ -1450,9 +1450,9 @@ namespace YouTubeDownloader
                 }
                 if (oMatch != null && !string.IsNullOrEmpty(oMatch.Value))
                 {
-                    string sDecodedUrl = oMatch.Groups[1].Value;
+                    string sEscapedJson = oMatch.Groups[1].Value;
                     // The captured value is URL-escaped JSON, so it is unescaped before decoding.
-                    string sJSon = Uri.UnescapeDataString(sDecodedUrl);
+                    string sJSon = Uri.UnescapeDataString(sEscapedJson);
 
                     object json = cJson.JsonDecode(sJSon);
                     ArrayList oArrayList = null;
